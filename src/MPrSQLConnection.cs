@@ -126,7 +126,7 @@ namespace System.Data.TalriVio
 		{SqlConnection.ChangePassword(l_passwd);}
 
 		public MPrSQLCommand CreateCommand()
-		{return new MPrSQLCommand() {SqlCommand = SqlConnection.CreateCommand()};}
+		{return new MPrSQLCommand(this);}
 
 		public string ConnectionString
 		{

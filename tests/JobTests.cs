@@ -123,6 +123,25 @@ namespace System.Data.TalriVio.Tests
 		}
 
 		[Fact]
+		public void Job6_CommandsRunSqlWithParameters()
+		{
+			MPrSQLConnection r_conn = openWriter("shop");
+			run(r_conn, "create table fruit(name text, qty int)");
+			MPrSQLCommand r_text = new MPrSQLCommand("insert into fruit values(@n, 1)", r_conn);
+			MPrSQLCommand r_bare = new MPrSQLCommand(r_conn);
+			MPrSQLCommand r_made = r_conn.CreateCommand();
+			r_bare.CommandText = r_made.CommandText = r_text.CommandText;
+			r_text.Parameters.AddWithValue("@n", "apple");
+			r_bare.Parameters.AddWithValue("@n", "pear");
+			r_made.Parameters.AddWithValue("@n", "lime");
+			foreach (MPrSQLCommand r_comm in new[] {r_text, r_bare, r_made})
+				Assert.Equal(1, r_comm.ExecuteNonQuery());
+			Assert.Equal("apple,pear,lime", scalar(r_conn, "select group_concat(name) from fruit"));
+			Assert.ThrowsAny<Exception>(() => run(r_conn, "insert into nowhere values(1)"));
+			r_conn.Dispose();
+		}
+
+		[Fact]
 		public void Job7_ReaderGivesEachColumnType()
 		{
 			MPrSQLConnection r_conn = openWriter("shop");
