@@ -190,7 +190,9 @@ namespace System.Data.TalriVio
 				}
 				catch
 				{
-					// If the first open fails, retry with the key set before opening.
+					// If the first open or key change fails, close and retry with the key set
+					// before opening.
+					r_connection.Close();
 					if (l_passwdByte != null)
 						r_connection.SetPassword(l_passwdByte);
 					r_connection.Open();
@@ -219,6 +221,7 @@ namespace System.Data.TalriVio
 					}
 					catch
 					{
+						r_connection.Close();
 						if (l_passwdByte != null)
 							r_connection.SetPassword(l_passwdByte);
 						r_connection.Open();

@@ -108,6 +108,40 @@ namespace System.Data.TalriVio.Tests
 		}
 
 		[Fact]
+		public void Job4_KeyedDatabaseOpensOnlyWithItsKey()
+		{
+			byte[] r_key = Encoding.UTF8.GetBytes("s3cret");
+			bool r_isReadOnly = false;
+			MPrSQLConnection r_conn = openFolder("vault", null, ref r_isReadOnly, r_key);
+			run(r_conn, "create table t(a)");
+			run(r_conn, "insert into t values('gold')");
+			r_conn.Dispose();
+			r_conn = openFolder("vault", null, ref r_isReadOnly, r_key);
+			Assert.False(r_isReadOnly);
+			Assert.Equal("gold", scalar(r_conn, "select a from t"));
+			r_conn.Dispose();
+			MPrSQLConnection r_plain = new MPrSQLConnection("Data Source=" + p_folder + "vault.db");
+			r_plain.Open();
+			Exception r_e = Assert.ThrowsAny<Exception>(() => scalar(r_plain, "select a from t"));
+			Assert.Contains("not a database", r_e.Message);
+			r_plain.Dispose();
+
+			string r_connStr = "Data Source=" + p_folder + "safe.db";
+			r_conn = new MPrSQLConnection(r_connStr);
+			r_conn.SetPassword("one");
+			r_conn.Open();
+			run(r_conn, "create table t(a)");
+			run(r_conn, "insert into t values('silver')");
+			r_conn.ChangePassword("two");
+			r_conn.Dispose();
+			r_conn = new MPrSQLConnection(r_connStr);
+			r_conn.SetPassword("two");
+			r_conn.Open();
+			Assert.Equal("silver", scalar(r_conn, "select a from t"));
+			r_conn.Dispose();
+		}
+
+		[Fact]
 		public void Job5_ConnectionFromAConnectionString()
 		{
 			string r_connStr = "Data Source=" + p_folder + "plain.db";
