@@ -21,10 +21,6 @@ namespace System.Data.TalriVio
 		#endregion
 		
 		#region Constructors
-		/// <summary>
-		/// Only this constructor hooks RowUpdated, so adapters built from text and a connection
-		/// never raise it.
-		/// </summary>
 		public MPrSQLDataAdapter()
 		{
 			SqlDataAdapter	=	new SQLiteDataAdapter();
@@ -44,6 +40,7 @@ namespace System.Data.TalriVio
 		{
 			SqlConnection = l_conn;
 			SqlDataAdapter	= new SQLiteDataAdapter(l_commandText, l_conn.SqlConnection);
+			SqlDataAdapter.RowUpdated += new EventHandler<System.Data.Common.RowUpdatedEventArgs>(SqlDataAdapter_RowUpdated);
 		}
 		#endregion
 

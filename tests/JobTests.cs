@@ -238,6 +238,41 @@ namespace System.Data.TalriVio.Tests
 		}
 
 		[Fact]
+		public void Job10_AdapterFillsAndWritesRowsBack()
+		{
+			MPrSQLConnection r_conn = openWriter("shop");
+			run(r_conn, "create table part(id integer primary key, name text, qty int)");
+			run(r_conn, "insert into part values(1, 'bolt', 10), (2, 'nut', 20)");
+			MPrSQLDataAdapter r_da = new MPrSQLDataAdapter("select id, name, qty from part", r_conn);
+			MPrSQLCommandBuilder r_builder = new MPrSQLCommandBuilder(r_da);
+			r_builder.QuotePrefix = "[";
+			r_builder.QuoteSuffix = "]";
+			r_builder.ConflictOption = ConflictOption.OverwriteChanges;
+			int r_events = 0;
+			r_da.RowUpdated += (l_s, l_e) => r_events++;
+			DataTable r_dt = new DataTable();
+			Assert.Equal(2, r_da.Fill(r_dt));
+			r_dt.Rows[0]["qty"] = 11;
+			r_dt.Rows[1].Delete();
+			r_dt.Rows.Add(3, "washer", 30);
+			Assert.Equal(3, r_da.Update(r_dt));
+			Assert.Equal(3, r_events);
+			Assert.Equal("bolt 11,washer 30", scalar(r_conn, "select group_concat(name || ' ' || qty) from part"));
+
+			MPrSQLDataAdapter r_empty = new MPrSQLDataAdapter();
+			r_empty.SelectCommand = new MPrSQLCommand("select id, name, qty from part", r_conn);
+			new MPrSQLCommandBuilder(r_empty);
+			DataSet r_ds = new DataSet();
+			r_empty.Fill(r_ds);
+			r_ds.Tables[0].Rows[0]["qty"] = 12;
+			Assert.Equal(1, r_empty.Update(r_ds));
+			DataRow r_row = r_ds.Tables[0].Rows.Add(4, "pin", 40);
+			Assert.Equal(1, r_empty.Update(new[] {r_row}));
+			Assert.Equal("bolt 12,washer 30,pin 40", scalar(r_conn, "select group_concat(name || ' ' || qty) from part"));
+			r_conn.Dispose();
+		}
+
+		[Fact]
 		public void Job11_MissingFileRaisesConnectionLostUnlessIgnored()
 		{
 			int r_alerts = 0;
