@@ -88,6 +88,7 @@ namespace System.Data.TalriVio
 			}
 			if (SqlConnection != null) 
 				SqlConnection.Dispose();
+			GC.SuppressFinalize(this);
 		}
 
 		/// <summary>

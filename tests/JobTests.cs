@@ -76,6 +76,13 @@ namespace System.Data.TalriVio.Tests
 			Assert.True(File.Exists(lockPath("till")));
 			r_writer.Dispose();
 			Assert.False(File.Exists(lockPath("till")));
+			// A disposed writer's finalizer leaves the next writer's lock alone.
+			new Action(() => openFolder("shop", "till", ref r_isReadOnly).Dispose())();
+			MPrSQLConnection r_next = openFolder("shop", "till", ref r_isReadOnly);
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.True(File.Exists(lockPath("till")));
+			r_next.Dispose();
 		}
 
 		[Fact]
