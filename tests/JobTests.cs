@@ -127,6 +127,12 @@ namespace System.Data.TalriVio.Tests
 			Assert.False(r_isReadOnly);
 			Assert.Equal("gold", scalar(r_conn, "select a from t"));
 			r_conn.Dispose();
+			// A writer that can't hold its lock reopens the keyed file read-only with the key.
+			Directory.CreateDirectory(lockPath("till"));
+			r_conn = openFolder("vault", "till", ref r_isReadOnly, r_key);
+			Assert.True(r_isReadOnly);
+			Assert.Equal("gold", scalar(r_conn, "select a from t"));
+			r_conn.Dispose();
 			MPrSQLConnection r_plain = new MPrSQLConnection("Data Source=" + p_folder + "vault.db");
 			r_plain.Open();
 			Exception r_e = Assert.ThrowsAny<Exception>(() => scalar(r_plain, "select a from t"));
