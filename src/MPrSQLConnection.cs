@@ -295,9 +295,9 @@ namespace System.Data.TalriVio
 		private bool createHiddenDirectory(string l_path, string l_dirName)
 		{
 			string r_fullPath = l_path+l_dirName;
-			// Returns true when the folder already exists; a false result from a lost drive also
-			// leads here to creation.
-			if (!ChkIfDriveReadyElseSendAlert(r_fullPath))
+			// Only the database folder's drive check may raise DBConnectionLost; a missing lock
+			// folder on a reachable drive is created, and a lost drive also leads here to creation.
+			if (!ChkIfDriveReadyElseSendAlert(l_path) || !Directory.Exists(r_fullPath))
 			{
 				//create the lock directory if it doesnt exist.
 				try
