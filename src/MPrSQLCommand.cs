@@ -100,18 +100,17 @@ namespace System.Data.TalriVio
 
 		public MPrSQLDataReader ExecuteReader()
 		{
-			MPrSQLDataReader r_mprsqlrdr = new MPrSQLDataReader();
+			MPrSQLDataReader r_reader = new MPrSQLDataReader();
 			try
 			{
 				// On failure the inner reader stays null and no exception reaches the caller.
-				SQLiteDataReader r_sqldtrdr = SqlCommand.ExecuteReader();
-				r_mprsqlrdr.SqlDataReader = r_sqldtrdr;
+				r_reader.SqlDataReader = SqlCommand.ExecuteReader();
 			}
 			catch
 			{
 				if (SqlConnection != null) SqlConnection.ChkIfDriveReadyElseSendAlert(null);
 			}
-			return r_mprsqlrdr;
+			return r_reader;
 		}
 
 		/// <summary>
