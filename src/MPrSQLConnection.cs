@@ -27,7 +27,7 @@ namespace System.Data.TalriVio
 		#endregion
 		#region Instance variables
 		private const string MPrLockDir = "mprlks"; 
-		private System.IO.Stream p_iStream = null;
+		private System.IO.Stream p_lockStream = null;
 		private bool p_isReadOnly;      
 		private string p_lockFile = null;
 		private FileSystemWatcher p_watcher = null;
@@ -244,14 +244,14 @@ namespace System.Data.TalriVio
 
 		private void openLockFileWithTimeOut()
 		{
-			Thread r_threadObj = new Thread(new ThreadStart(fileopen));
+			Thread r_threadObj = new Thread(new ThreadStart(openLockFile));
 			r_threadObj.Start();
 			// 5-second wait, so a hung network share cannot block opening forever.
 			if(r_threadObj.Join(TimeSpan.FromSeconds(5)))
 			{
 				// A null stream after the thread ends means the open failed, usually because
 				// another writer holds the lock.
-				if (p_iStream == null)
+				if (p_lockStream == null)
 				{
 					throw new Exception("file is locked");
 				}
@@ -261,14 +261,14 @@ namespace System.Data.TalriVio
 				throw new Exception("file read open time out");
 			}
 		}
-		private void fileopen()
+		private void openLockFile()
 		{
-			p_iStream = null;
+			p_lockStream = null;
 			try
 			{
 				// FileShare.Delete only: a second open of the same lock file fails, which makes
 				// this the single writer.
-				p_iStream = File.Open(p_lockFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Delete);
+				p_lockStream = File.Open(p_lockFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Delete);
 			}
 			catch (Exception){}
 		}
@@ -278,11 +278,11 @@ namespace System.Data.TalriVio
 		/// </summary>
 		private void deleteLocks()
 		{
-            if (p_iStream != null)
+            if (p_lockStream != null)
             {
-                p_iStream.Close();
-                p_iStream.Dispose();
-                p_iStream = null;
+                p_lockStream.Close();
+                p_lockStream.Dispose();
+                p_lockStream = null;
             }
 			if (p_watcher != null)
 				p_watcher.Changed -= new FileSystemEventHandler(watcher_Changed);
