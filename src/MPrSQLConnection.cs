@@ -199,7 +199,7 @@ namespace System.Data.TalriVio
 					r_connection.Open();
 				}
 			}
-			catch (Exception r_eSVR)
+			catch (Exception r_eOpen)
 			{
 				try
 				{
@@ -212,7 +212,7 @@ namespace System.Data.TalriVio
 							if (File.Exists(r_DBPath+l_dbName+".db"))
 							{r_connStr	= r_connStr	+ "; READ ONLY = true";}
 						}
-						else throw r_eSVR;
+						else throw r_eOpen;
 					r_connection = new SQLiteConnection(r_connStr);
 					try
 					{
@@ -228,10 +228,10 @@ namespace System.Data.TalriVio
 						r_connection.Open();
 					}
 				}
-				catch (Exception r_eLCL)
+				catch (Exception r_eRetry)
 				{
 					if (!p_ignoreDirPathError && DBConnectionLost != null)
-						DBConnectionLost("Cannot open database: " + r_connStr + "\r\n" + r_eLCL.Message, null);
+						DBConnectionLost("Cannot open database: " + r_connStr + "\r\n" + r_eRetry.Message, null);
 					// Leaves a closed, empty connection so callers never see null.
 					r_connection = new SQLiteConnection();
 				}
