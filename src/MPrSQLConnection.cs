@@ -209,7 +209,7 @@ namespace System.Data.TalriVio
 							p_isReadOnly = true;
 							// If the file does not exist, read-only is not added, so the retry can
 							// still create it.
-							if (File.Exists(r_DBPath+l_dbName+".db"))
+							if (File.Exists(r_DBPath+p_DBFileName))
 							{r_connStr	= r_connStr	+ "; READ ONLY = true";}
 						}
 						else throw r_eOpen;
