@@ -328,10 +328,10 @@ namespace System.Data.TalriVio
 		private bool initNetworkDriveInfo(string l_path)
 		{
 			p_dirInfo = new DirectoryInfo(l_path);
-			DirectoryInfo	r_directory = p_dirInfo.Root;
+			DirectoryInfo	r_root = p_dirInfo.Root;
 			try
 			{
-				DriveInfo r_driveInfoObj = new DriveInfo(r_directory.ToString());
+				DriveInfo r_driveInfoObj = new DriveInfo(r_root.ToString());
 				if (r_driveInfoObj.DriveType == DriveType.Network)
 				{ p_isNetworkDrive = true;}
 			}
